@@ -6,7 +6,6 @@ using Celeste.Mod.ParralaxOvercharge.Entities;
 using Microsoft.Xna.Framework;
 using Monocle;
 using MonoMod.Cil;
-using MonoMod.ModInterop;
 using MonoMod.RuntimeDetour;
 using MonoMod.Utils;
 using VivHelper.Entities;

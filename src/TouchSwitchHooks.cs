@@ -7,7 +7,6 @@ using MonoMod.Utils;
 using Mono.Cecil.Cil;
 using System;
 using System.Reflection;
-using FrostTempleHelper;
 using Monocle;
 using Celeste.Mod.Entities;
 using Microsoft.Xna.Framework;
@@ -27,7 +26,7 @@ namespace Celeste.Mod.ParralaxOvercharge {
             // Targets the compiler-generated lambda in the TouchSwitch constructor by its name, so
             // the hook depends on that exact name existing.
             ctorHook = new ILHook(typeof(TouchSwitch).GetMethod("<.ctor>b__16_0", BindingFlags.Instance | BindingFlags.NonPublic), ReduceParticles);
-            customTriggerHook = new ILHook(typeof(Celeste.Mod.OutbackHelper.MovingTouchSwitch).GetMethod("TriggeredSwitch", BindingFlags.Instance | BindingFlags.NonPublic).GetStateMachineTarget(), ReduceParticles);
+            customTriggerHook = new ILHook(typeof(global::Celeste.Mod.OutbackHelper.MovingTouchSwitch).GetMethod("TriggeredSwitch", BindingFlags.Instance | BindingFlags.NonPublic).GetStateMachineTarget(), ReduceParticles);
         }
 
         public static void Unload() {

@@ -2,7 +2,6 @@ using Monocle;
 using Microsoft.Xna.Framework;
 using MonoMod.Utils;
 using System;
-using FMOD.Studio;
 
 namespace Celeste.Mod.ParralaxOvercharge {
 	/// <summary>
