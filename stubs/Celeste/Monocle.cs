@@ -341,10 +341,17 @@ namespace Monocle
         public override void Update()
         {
             if (waitTimer > 0f)
+            {
                 waitTimer -= Engine.DeltaTime;
-            else if (routine != null && routine.MoveNext())
-                waitTimer = routine.Current is float f ? f : 0f;
-            else if (routine != null)
+                return;
+            }
+            IEnumerator current = routine;
+            bool more = current?.MoveNext() ?? true;
+            if (routine != current)
+                return; // replaced while it ran
+            if (more)
+                waitTimer = current?.Current is float f ? f : 0f;
+            else
             {
                 routine = null;
                 if (removeOnComplete)
