@@ -240,7 +240,7 @@ public class DecheeseMonster : Entity
         int nodeAmount = Calc.Range(Random.Shared, 2, 5);
         GenerateLightining(player.Position, nodeAmount);
         Audio.Play("event:/new_content/game/10_farewell/lightning_strike");
-        player.Die(Calc.SafeNormalize(player.Center - lightningNodes[nodeAmount - 1]));
+        player.Die(Calc.SafeNormalize(player.Center - lightningNodes[nodeAmount - 2]));
     }
 
     private Vector2[] lightningNodes;
