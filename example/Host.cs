@@ -114,9 +114,9 @@ namespace Example
             var events = new List<string>();
             var entities = Level.Entities.ToHashSet();
             if (entities.Except(lastEntities).Any())
-                events.Add("added " + string.Join(",", entities.Except(lastEntities).Select(e => e.GetType().Name)));
+                events.Add("added " + Names(entities.Except(lastEntities)));
             if (lastEntities.Except(entities).Any())
-                events.Add("removed " + string.Join(",", lastEntities.Except(entities).Select(e => e.GetType().Name)));
+                events.Add("removed " + Names(lastEntities.Except(entities)));
             lastEntities = entities;
             if (Engine.FreezeTimer > freeze)
                 events.Add($"freeze {Engine.FreezeTimer:0.###}s");
@@ -141,6 +141,9 @@ namespace Example
                 print($"{Frame,4} " + (p == null ? "player dead" : $"{Key(p).Split('|')[0]} pos {p.Position.X:0},{p.Position.Y:0} " +
                     $"speed {p.Speed.X:0},{p.Speed.Y:0} dashes {p.Dashes}") + string.Concat(events.Select(e => "; " + e)));
         }
+
+        private static string Names(IEnumerable<Entity> entities) => string.Join(",",
+            entities.GroupBy(e => e.GetType().Name).Select(g => g.Count() > 1 ? $"{g.Key} x{g.Count()}" : g.Key));
 
         /// <summary>The player's state name and dashes: a change of either is worth a line.</summary>
         private static string Key(Player p) => p == null ? "" : $"state {p.StateMachine.GetStateName(p.StateMachine.State)}|{p.Dashes}";
