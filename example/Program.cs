@@ -3,16 +3,15 @@
 using System;
 using System.IO;
 
-namespace Example
+namespace Example;
+
+public static class Program
 {
-    public static class Program
+    public static void Main(string[] args)
     {
-        public static void Main(string[] args)
-        {
-            using var host = new Host(Console.WriteLine);
-            host.LoadMap(File.ReadAllText(args[0]));
-            foreach (string step in File.ReadLines(args[1]))
-                host.Run(step);
-        }
+        using var host = new Host(Console.WriteLine);
+        host.LoadMap(File.ReadAllText(args[0]));
+        foreach (string step in File.ReadLines(args[1]))
+            host.Run(step);
     }
 }

@@ -7,34 +7,33 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-namespace Tests
+namespace Tests;
+
+/// <summary>Each test starts the mods through the example's host, on a map of its own, and unloads them after.</summary>
+public abstract class Play : IDisposable
 {
-    /// <summary>Each test starts the mods through the example's host, on a map of its own, and unloads them after.</summary>
-    public abstract class Play : IDisposable
+    protected const string Floor = "solid 0 160 width=320 height=20\n";
+    protected Host Host;
+
+    protected Player Player => Host.Player;
+
+    protected void Start(string map, string hyperline = "0.3.6")
     {
-        protected const string Floor = "solid 0 160 width=320 height=20\n";
-        protected Host Host;
+        Host = new Host(null, hyperline);
+        Host.LoadMap(map);
+        Host.Step();
+    }
 
-        protected Player Player => Host.Player;
+    protected T Find<T>() where T : Entity => Host.Level.Entities.OfType<T>().FirstOrDefault();
 
-        protected void Start(string map, string hyperline = "0.3.6")
+    protected void StepUntil(Func<bool> done, int mostFrames = 600)
+    {
+        for (int i = 0; !done(); i++)
         {
-            Host = new Host(null, hyperline);
-            Host.LoadMap(map);
+            Assert.True(i < mostFrames, "never happened");
             Host.Step();
         }
-
-        protected T Find<T>() where T : Entity => Host.Level.Entities.OfType<T>().FirstOrDefault();
-
-        protected void StepUntil(Func<bool> done, int mostFrames = 600)
-        {
-            for (int i = 0; !done(); i++)
-            {
-                Assert.True(i < mostFrames, "never happened");
-                Host.Step();
-            }
-        }
-
-        public void Dispose() => Host?.Dispose();
     }
+
+    public void Dispose() => Host?.Dispose();
 }

@@ -76,7 +76,7 @@ namespace Celeste.Mod
         }
     }
 
-    public enum LogLevel { Verbose, Debug, Info, Warn, Error }
+    public enum LogLevel { Verbose, Info }
 
     public static class Logger
     {

@@ -6,60 +6,59 @@ using Celeste.Mod.Entities;
 using Microsoft.Xna.Framework;
 using Monocle;
 
-namespace FrostHelper
+namespace FrostHelper;
+
+public class FrostHelperModule : EverestModule
 {
-    public class FrostHelperModule : EverestModule
+    public static int CustomBoostState;
+
+    public override void Load() => Everest.Events.Player.OnRegisterStates += AddStates;
+
+    public override void Unload() => Everest.Events.Player.OnRegisterStates -= AddStates;
+
+    private static void AddStates(Player player) => CustomBoostState = player.AddState("Custom Boost", CustomBoostUpdate);
+
+    /// <summary>Held in the booster until a dash press starts the normal dash.</summary>
+    private static int CustomBoostUpdate(Player player)
     {
-        public static int CustomBoostState;
-
-        public override void Load() => Everest.Events.Player.OnRegisterStates += AddStates;
-
-        public override void Unload() => Everest.Events.Player.OnRegisterStates -= AddStates;
-
-        private static void AddStates(Player player) => CustomBoostState = player.AddState("Custom Boost", CustomBoostUpdate);
-
-        /// <summary>Held in the booster until a dash press starts the normal dash.</summary>
-        private static int CustomBoostUpdate(Player player)
-        {
-            player.Speed = Vector2.Zero;
-            if (!Input.Dash.Pressed)
-                return CustomBoostState;
-            Input.Dash.ConsumeBuffer();
-            return Player.StDash;
-        }
+        player.Speed = Vector2.Zero;
+        if (!Input.Dash.Pressed)
+            return CustomBoostState;
+        Input.Dash.ConsumeBuffer();
+        return Player.StDash;
     }
+}
 
-    /// <summary>Takes a touching player into the Custom Boost state, then rests for a second.</summary>
-    [CustomEntity("FrostHelper/YellowBooster")]
-    public class YellowBooster : Entity
+/// <summary>Takes a touching player into the Custom Boost state, then rests for a second.</summary>
+[CustomEntity("FrostHelper/YellowBooster")]
+public class YellowBooster : Entity
+{
+    private float cooldown;
+
+    public YellowBooster(EntityData data, Vector2 offset) : base(data.Position + offset) => Collider = new Circle(10f);
+
+    public override void Update()
     {
-        private float cooldown;
-
-        public YellowBooster(EntityData data, Vector2 offset) : base(data.Position + offset) => Collider = new Circle(10f);
-
-        public override void Update()
-        {
-            base.Update();
-            Player player = Scene.Tracker.GetEntity<Player>();
-            if ((cooldown -= Engine.DeltaTime) > 0f || player == null || !CollideCheck(player))
-                return;
-            cooldown = 1f;
-            player.StateMachine.State = FrostHelperModule.CustomBoostState;
-        }
+        base.Update();
+        Player player = Scene.Tracker.GetEntity<Player>();
+        if ((cooldown -= Engine.DeltaTime) > 0f || player == null || !CollideCheck(player))
+            return;
+        cooldown = 1f;
+        player.StateMachine.State = FrostHelperModule.CustomBoostState;
     }
+}
 
-    [CustomEntity("FrostHelper/CustomLightning")]
-    public class CustomLightningRenderer : Entity
+[CustomEntity("FrostHelper/CustomLightning")]
+public class CustomLightningRenderer : Entity
+{
+    public CustomLightningRenderer(EntityData data, Vector2 offset) : base(data.Position + offset) => Collider = new Hitbox(data.Width, data.Height);
+
+    public override void Render() => OnRenderBloom();
+
+    private void OnRenderBloom()
     {
-        public CustomLightningRenderer(EntityData data, Vector2 offset) : base(data.Position + offset) => Collider = new Hitbox(data.Width, data.Height);
-
-        public override void Render() => OnRenderBloom();
-
-        private void OnRenderBloom()
-        {
-            Vector2[] corners = [TopLeft, TopRight, BottomRight, BottomLeft];
-            for (int i = 0; i < 4; i++)
-                Draw.Line(corners[i], corners[(i + 1) % 4], Color.White);
-        }
+        Vector2[] corners = [TopLeft, TopRight, BottomRight, BottomLeft];
+        for (int i = 0; i < 4; i++)
+            Draw.Line(corners[i], corners[(i + 1) % 4], Color.White);
     }
 }

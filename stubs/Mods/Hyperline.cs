@@ -5,19 +5,18 @@ using Celeste;
 using Celeste.Mod;
 using Microsoft.Xna.Framework;
 
-namespace Hyperline
+namespace Hyperline;
+
+public class Hyperline : EverestModule
 {
-    public class Hyperline : EverestModule
-    {
-        public static readonly Color Root = new(255, 0, 128), Tip = new(0, 128, 255);
+    public static readonly Color Root = new(255, 0, 128), Tip = new(0, 128, 255);
 
-        public Hyperline(Version version) => Metadata = new EverestModuleMetadata { Name = "Hyperline", Version = version };
+    public Hyperline(Version version) => Metadata = new EverestModuleMetadata { Name = "Hyperline", Version = version };
 
-        public override void Load() => On.Celeste.PlayerHair.GetHairColor += GetHairColor;
+    public override void Load() => On.Celeste.PlayerHair.GetHairColor += GetHairColor;
 
-        public override void Unload() => On.Celeste.PlayerHair.GetHairColor -= GetHairColor;
+    public override void Unload() => On.Celeste.PlayerHair.GetHairColor -= GetHairColor;
 
-        public static Color GetHairColor(On.Celeste.PlayerHair.orig_GetHairColor orig, PlayerHair self, int index) =>
-            Color.Lerp(Root, Tip, Math.Clamp(index / 4f, 0f, 1f));
-    }
+    public static Color GetHairColor(On.Celeste.PlayerHair.orig_GetHairColor orig, PlayerHair self, int index) =>
+        Color.Lerp(Root, Tip, Math.Clamp(index / 4f, 0f, 1f));
 }

@@ -6,18 +6,17 @@ using Celeste.Mod.Entities;
 using Microsoft.Xna.Framework;
 using Monocle;
 
-namespace Celeste.Mod.OutbackHelper
-{
-    [CustomEntity("OutbackHelper/MovingTouchSwitch")]
-    public class MovingTouchSwitch : TouchSwitch
-    {
-        public MovingTouchSwitch(EntityData data, Vector2 offset) : base(data, offset) => OnActivate = () => Add(new Coroutine(TriggeredSwitch()));
+namespace Celeste.Mod.OutbackHelper;
 
-        private IEnumerator TriggeredSwitch()
-        {
-            for (int i = 0; i < 16; i++)
-                Level.Particles.Emit(P_FireWhite, Position, MathF.PI / 8f * i);
-            yield break;
-        }
+[CustomEntity("OutbackHelper/MovingTouchSwitch")]
+public class MovingTouchSwitch : TouchSwitch
+{
+    public MovingTouchSwitch(EntityData data, Vector2 offset) : base(data, offset) => OnActivate = () => Add(new Coroutine(TriggeredSwitch()));
+
+    private IEnumerator TriggeredSwitch()
+    {
+        for (int i = 0; i < 16; i++)
+            Level.Particles.Emit(P_FireWhite, Position, MathF.PI / 8f * i);
+        yield break;
     }
 }

@@ -6,25 +6,24 @@ using Celeste.Mod.Entities;
 using Microsoft.Xna.Framework;
 using Monocle;
 
-namespace VivHelper.Entities
+namespace VivHelper.Entities;
+
+[CustomEntity("VivHelper/RefillWall")]
+public class RefillWall : Entity
 {
-    [CustomEntity("VivHelper/RefillWall")]
-    public class RefillWall : Entity
+    public RefillWall(EntityData data, Vector2 offset) : base(data.Position + offset) => Collider = new Hitbox(data.Width, data.Height);
+
+    public override void Update()
     {
-        public RefillWall(EntityData data, Vector2 offset) : base(data.Position + offset) => Collider = new Hitbox(data.Width, data.Height);
+        base.Update();
+        Player player = Scene.Tracker.GetEntity<Player>();
+        if (player != null && CollideCheck(player) && player.RefillDash())
+            Add(new Coroutine(RefillRoutine(player)));
+    }
 
-        public override void Update()
-        {
-            base.Update();
-            Player player = Scene.Tracker.GetEntity<Player>();
-            if (player != null && CollideCheck(player) && player.RefillDash())
-                Add(new Coroutine(RefillRoutine(player)));
-        }
-
-        private IEnumerator RefillRoutine(Player player)
-        {
-            global::Celeste.Celeste.Freeze(0.05f);
-            yield break;
-        }
+    private IEnumerator RefillRoutine(Player player)
+    {
+        global::Celeste.Celeste.Freeze(0.05f);
+        yield break;
     }
 }

@@ -143,7 +143,7 @@ namespace MonoMod.Cil
         public ILCursor GotoNext(MoveType moveType, params Func<Cecil.Instruction, bool>[] predicates) =>
             TryGotoNext(moveType, predicates) ? this : throw new KeyNotFoundException("No instruction run matches in " + Context.Method.Name);
 
-        public void Emit(Cecil.OpCode opCode, object operand)
+        private void Emit(Cecil.OpCode opCode, object operand)
         {
             Cecil.Instruction instr = Cecil.Instruction.Create(Cecil.OpCodes.Nop);
             instr.OpCode = opCode;
