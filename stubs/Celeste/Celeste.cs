@@ -145,20 +145,17 @@ public class Actor(Vector2 position) : Entity(position)
 
     public Vector2 LiftBoost => Vector2.Zero; // nothing carries an actor in the stand-in
 
-    public bool MoveH(float moveH, Action<CollisionData> onCollide = null)
-    {
-        remainder.X += moveH;
-        int move = (int)Math.Round(remainder.X);
-        remainder.X -= move;
-        return MoveHExact(move, onCollide);
-    }
+    public bool MoveH(float moveH, Action<CollisionData> onCollide = null) => MoveHExact(TakeWholePixels(ref remainder.X, moveH), onCollide);
 
-    public bool MoveV(float moveV, Action<CollisionData> onCollide = null)
+    public bool MoveV(float moveV, Action<CollisionData> onCollide = null) => MoveVExact(TakeWholePixels(ref remainder.Y, moveV), onCollide);
+
+    /// <summary>Adds the move to what is left over and takes out the whole pixels, keeping the rest.</summary>
+    private static int TakeWholePixels(ref float remainder, float move)
     {
-        remainder.Y += moveV;
-        int move = (int)Math.Round(remainder.Y);
-        remainder.Y -= move;
-        return MoveVExact(move, onCollide);
+        remainder += move;
+        int whole = (int)Math.Round(remainder);
+        remainder -= whole;
+        return whole;
     }
 
     public bool MoveHExact(int move, Action<CollisionData> onCollide = null) => MoveExact(Vector2.UnitX, move, onCollide);

@@ -50,9 +50,10 @@ namespace Celeste.Mod
         /// <summary>As the loader does for each mod: settings, session and save data, then Load and Initialize.</summary>
         public static void Register(EverestModule module)
         {
-            module._Settings = module.SettingsType == null ? null : (EverestModuleSettings)Activator.CreateInstance(module.SettingsType);
-            module._Session = module.SessionType == null ? null : (EverestModuleSession)Activator.CreateInstance(module.SessionType);
-            module._SaveData = module.SaveDataType == null ? null : (EverestModuleSaveData)Activator.CreateInstance(module.SaveDataType);
+            static object Create(Type type) => type == null ? null : Activator.CreateInstance(type);
+            module._Settings = (EverestModuleSettings)Create(module.SettingsType);
+            module._Session = (EverestModuleSession)Create(module.SessionType);
+            module._SaveData = (EverestModuleSaveData)Create(module.SaveDataType);
             Modules.Add(module);
             module.Load();
             module.Initialize();
@@ -148,10 +149,17 @@ namespace Celeste.Mod
         private static MethodBase Find(Type type, string name) =>
             type.GetMethod(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
 
-        public static void On(Type type, string name, Delegate hook) => hooks[(Find(type, name), hook)] = new Hook(Find(type, name), hook);
+        public static void On(Type type, string name, Delegate hook)
+        {
+            MethodBase method = Find(type, name);
+            hooks[(method, hook)] = new Hook(method, hook);
+        }
 
-        public static void IL(Type type, string name, ILContext.Manipulator manipulator) =>
-            hooks[(Find(type, name), manipulator)] = new ILHook(Find(type, name), manipulator);
+        public static void IL(Type type, string name, ILContext.Manipulator manipulator)
+        {
+            MethodBase method = Find(type, name);
+            hooks[(method, manipulator)] = new ILHook(method, manipulator);
+        }
 
         public static void Off(Type type, string name, Delegate hook)
         {

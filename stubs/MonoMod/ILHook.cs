@@ -44,7 +44,7 @@ namespace MonoMod.RuntimeDetour
         private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions, MethodBase original, ILGenerator generator)
         {
             List<CodeInstruction> code = instructions.ToList();
-            var instrs = code.Select(c => { var i = Cecil.Instruction.Create(Cecil.OpCodes.Nop); i.OpCode = cecilOps[c.opcode.Value]; return i; }).ToList();
+            var instrs = code.Select(c => ILContext.NewInstruction(cecilOps[c.opcode.Value], null)).ToList();
             var at = new Dictionary<Label, Cecil.Instruction>();
             for (int i = 0; i < code.Count; i++)
                 foreach (Label l in code[i].labels)
@@ -102,6 +102,14 @@ namespace MonoMod.Cil
         }
 
         public ILLabel DefineLabel() => new();
+
+        internal static Cecil.Instruction NewInstruction(Cecil.OpCode opCode, object operand)
+        {
+            Cecil.Instruction instr = Cecil.Instruction.Create(Cecil.OpCodes.Nop);
+            instr.OpCode = opCode;
+            instr.Operand = operand;
+            return instr;
+        }
     }
 
     /// <summary>Points at the instruction it was marked before; branches carry it as their operand.</summary>
@@ -143,13 +151,7 @@ namespace MonoMod.Cil
         public ILCursor GotoNext(MoveType moveType, params Func<Cecil.Instruction, bool>[] predicates) =>
             TryGotoNext(moveType, predicates) ? this : throw new KeyNotFoundException("No instruction run matches in " + Context.Method.Name);
 
-        private void Emit(Cecil.OpCode opCode, object operand)
-        {
-            Cecil.Instruction instr = Cecil.Instruction.Create(Cecil.OpCodes.Nop);
-            instr.OpCode = opCode;
-            instr.Operand = operand;
-            Instrs.Insert(Index++, instr);
-        }
+        private void Emit(Cecil.OpCode opCode, object operand) => Instrs.Insert(Index++, ILContext.NewInstruction(opCode, operand));
 
         public void EmitLdarg0() => Emit(Cecil.OpCodes.Ldarg_0, null);
         public void EmitLdfld(FieldInfo field) => Emit(Cecil.OpCodes.Ldfld, field);
