@@ -263,8 +263,8 @@ public static class CustomPlayerState
         self.wallBoostTimer = 0f;
         self.Speed.X = 170f * dir;
         // 28900 is 170 squared, so the vertical speed carries the dash speed left over after the
-        // fixed 170 horizontal part. If Speed.Y is below 170 in size, the square root is NaN.
-        self.Speed.Y = -(float)Math.Sqrt(self.Speed.Y * self.Speed.Y - 28900f);
+        // fixed 170 horizontal part, or none if Speed.Y is below 170 in size (e.g. after a ceiling).
+        self.Speed.Y = -(float)Math.Sqrt(Math.Max(0f, self.Speed.Y * self.Speed.Y - 28900f));
         self.Speed += self.LiftBoost;
         self.varJumpSpeed = self.Speed.Y;
         self.launched = true;

@@ -102,6 +102,12 @@ public class WaterBoosterTests : Play
         Host.Run("1 jump");
         Assert.Equal(-170f, Player.Speed.X);
         Assert.Equal(-MathF.Sqrt(240f * 240f - 28900f), Player.Speed.Y, 2);
+
+        Host.Dispose();
+        Start(Floor + "player 60 100\nsolid 64 0 width=8 height=160\nsolid 40 80 width=24 height=8");
+        BoosterDash("3 aim=0,-1");
+        Host.Run("1 jump");
+        Assert.Equal(new Vector2(-170f, 0f), Player.Speed);
     }
 
     [Fact]
