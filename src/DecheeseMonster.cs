@@ -199,6 +199,8 @@ public class DecheeseMonster : Entity
                 scale.Activate();
             }
             else vs.Activate();
+            // Clearing the flag took the light off the player.
+            Scene.Tracker.GetEntity<Player>()?.Add(flashingLight);
         }
         else if (!active && prevActive)
         {
@@ -270,7 +272,7 @@ public class DecheeseMonster : Entity
 
     public override void Removed(Scene scene)
     {
-        flashTimer = 0f;
+        CompleteFlash();
         flashingLight.RemoveSelf();
         base.Removed(scene);
     }

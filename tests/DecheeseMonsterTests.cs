@@ -56,7 +56,7 @@ public class DecheeseMonsterTests : Play
     }
 
     [Fact]
-    public void ClearingTheFlagStopsTheFlashAndFadesTheMeterOut()
+    public void ClearingTheFlagFadesTheMeterOutAndStopsTheFlashAsLeavingTheRoomDoes()
     {
         Start(Floor + Monster + Marked);
         Host.Run("62 flag=charge");
@@ -67,6 +67,13 @@ public class DecheeseMonsterTests : Play
         Assert.NotNull(Meter);
         Host.Run("3");
         Assert.Null(Meter);
+
+        Host.Dispose();
+        Start(Floor + Monster + Marked);
+        Host.Run("62 flag=charge");
+        Host.Level.Remove(Find<DecheeseMonster>());
+        Host.Step();
+        Assert.Equal(PlayerSpriteMode.Madeline, Player.Sprite.Mode);
     }
 
     [Fact]

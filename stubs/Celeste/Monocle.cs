@@ -136,6 +136,7 @@ public class Entity
 
     public void Add(Component component)
     {
+        if (Components.Contains(component)) return;
         Components.Add(component);
         component.Entity = this;
         Scene?.Tracker.Track(component, true);
