@@ -199,7 +199,7 @@ public class DecheeseMonster : Entity
                 scale.Activate();
             }
             else vs.Activate();
-            // Clearing the flag took the light off the player.
+            // Clearing the flag takes the light off the player; adding it while it is on does nothing.
             Scene.Tracker.GetEntity<Player>()?.Add(flashingLight);
         }
         else if (!active && prevActive)
