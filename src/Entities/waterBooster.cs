@@ -41,7 +41,7 @@ namespace Celeste.Mod.ParralaxOvercharge.Entities {
 			: base(position) {
 			// Hold time before the player is killed; HoldPlayerBegin recomputes it once the player
 			// is grabbed.
-			deathTime = 0.1f;
+			deathTime = DefaultDeathTime;
 			Position = position;
 			Depth = -8500;
 			Collider = new Circle(10f);
@@ -49,19 +49,18 @@ namespace Celeste.Mod.ParralaxOvercharge.Entities {
 			this.lifeTime = lifeTime;
 			Add(sprite = GFX.SpriteBank.Create("WaterBooster"));
 			stateMachine = new StateMachine(4);
-			// State indices match the StFlowUp..StPop constants.
-			stateMachine.SetCallbacks(0, FlowupUpdate, FlowupCoroutine, FlowupBegin);
-			stateMachine.SetCallbacks(1, HoldPlayerUpdate, HoldPlayerCoroutine, HoldPlayerBegin);
-			stateMachine.SetCallbacks(2, DashUpdate, DashCoroutine, DashBegin);
-			stateMachine.SetCallbacks(3, null, PopCoroutine, PopBegin);
+			stateMachine.SetCallbacks(StFlowUp, FlowupUpdate, FlowupCoroutine, FlowupBegin);
+			stateMachine.SetCallbacks(StHoldPlayer, HoldPlayerUpdate, HoldPlayerCoroutine, HoldPlayerBegin);
+			stateMachine.SetCallbacks(StDash, DashUpdate, DashCoroutine, DashBegin);
+			stateMachine.SetCallbacks(StPop, null, PopCoroutine, PopBegin);
 			Add(stateMachine);
 		}
 
 		private int FlowupUpdate() {
 			MoveUp(speed);
 			if (CollideCheck<Player>())
-				return 1;
-			return 0;
+				return StHoldPlayer;
+			return StFlowUp;
 		}
 
 		private IEnumerator FlowupCoroutine() {
@@ -80,7 +79,7 @@ namespace Celeste.Mod.ParralaxOvercharge.Entities {
 			if (boostedPlayer != null) {
 				boostedPlayer.beforeDashSpeed = boostedPlayer.Speed;
 				// Sets the player back to their normal state while they are held in place.
-				boostedPlayer.StateMachine.ForceState(0);
+				boostedPlayer.StateMachine.ForceState(Player.StNormal);
 				// Extends the hold by any remaining dash cooldown, so the player always gets a
 				// chance to dash out.
 				deathTime = DefaultDeathTime + boostedPlayer.dashCooldownTimer;
@@ -94,10 +93,10 @@ namespace Celeste.Mod.ParralaxOvercharge.Entities {
 				boostedPlayer.MoveVExact((int)(Center.Y - boostedPlayer.Center.Y));
 			}
 			if (Input.Dash.Pressed || Input.CrouchDash.Pressed) {
-				return 2;
+				return StDash;
 			}
 
-			return 1;
+			return StHoldPlayer;
 		}
 
 		private IEnumerator HoldPlayerCoroutine() {
@@ -105,7 +104,7 @@ namespace Celeste.Mod.ParralaxOvercharge.Entities {
 			if (boostedPlayer != null) {
 				// With invincibility on, the bubble launches the player instead of killing them.
 				if (SaveData.Instance.Assists.Invincible) {
-					stateMachine.ForceState(2);
+					stateMachine.ForceState(StDash);
 				}
 				else {
 					boostedPlayer.Die(Vector2.Zero);
@@ -129,10 +128,10 @@ namespace Celeste.Mod.ParralaxOvercharge.Entities {
 			// other state pops the bubble.
 			if (boostedPlayer != null && boostedPlayer.StateMachine.State == CustomPlayerState) {
 				sprite.RenderPosition = boostedPlayer.Center;
-				return 2;
+				return StDash;
 			}
 			Pop();
-			return 3;
+			return StPop;
 		}
 
 		private IEnumerator DashCoroutine() {
@@ -154,11 +153,11 @@ namespace Celeste.Mod.ParralaxOvercharge.Entities {
 
 		public override void Added(Scene scene) {
 			base.Added(scene);
-			stateMachine.State = 0;
+			stateMachine.State = StFlowUp;
 		}
 
 		private void Pop() {
-			stateMachine.ForceState(3);
+			stateMachine.ForceState(StPop);
 		}
 
 		/// <summary>
@@ -167,12 +166,12 @@ namespace Celeste.Mod.ParralaxOvercharge.Entities {
 		/// </summary>
 		public void MoveUp(float moveV) {
 			movementCounter += moveV - (int)moveV;
-			int num = (int)moveV;
+			int pixels = (int)moveV;
 			if (movementCounter >= 1f) {
-				num++;
+				pixels++;
 				movementCounter -= 1f;
 			}
-			Position -= Vector2.UnitY * num;
+			Position -= Vector2.UnitY * pixels;
 		}
 
 		/// <summary>
