@@ -60,8 +60,7 @@ public static class CustomPlayerState
     {
         // Waits one frame so lastAim reflects input from the frame the dash started on.
         yield return null;
-        Vector2 vector = self.lastAim;
-        vector = self.CorrectDashPrecision(vector);
+        Vector2 vector = self.CorrectDashPrecision(self.lastAim);
         // Speed is at least 240, or the speed held before the dash if that was faster, so a fast
         // entry keeps its momentum.
         self.Speed = vector * Math.Max(self.beforeDashSpeed.Length(), 240f);
@@ -113,13 +112,12 @@ public static class CustomPlayerState
             self.Speed.Y *= 0.75f;
         }
 
-        // State 0 is the normal player state.
-        self.StateMachine.State = 0;
+        self.StateMachine.State = Player.StNormal;
     }
 
     /// <summary>
-    /// Returns the state to use next frame: 0 after a jump, otherwise the booster dash state, which
-    /// keeps the dash going.
+    /// Returns the state to use next frame: the normal state after a jump, otherwise the booster
+    /// dash state, which keeps the dash going.
     /// </summary>
     public static int BoosterDashUpdate(Player self)
     {
@@ -138,7 +136,7 @@ public static class CustomPlayerState
             if (self.CanUnDuck && Input.Jump.Pressed && self.jumpGraceTimer > 0f)
             {
                 CustomSuperjump(self);
-                return 0;
+                return Player.StNormal;
             }
         }
 
@@ -151,13 +149,13 @@ public static class CustomPlayerState
                 if (self.WallJumpCheck(1))
                 {
                     WallBounce(self, -1);
-                    return 0;
+                    return Player.StNormal;
                 }
 
                 if (self.WallJumpCheck(-1))
                 {
                     WallBounce(self, 1);
-                    return 0;
+                    return Player.StNormal;
                 }
             }
         }
@@ -166,7 +164,7 @@ public static class CustomPlayerState
             if (self.WallJumpCheck(1))
             {
                 self.WallJump(-1);
-                return 0;
+                return Player.StNormal;
             }
 
             if (self.WallJumpCheck(-1))
@@ -183,7 +181,7 @@ public static class CustomPlayerState
                     self.WallJump(1);
                 }
 
-                return 0;
+                return Player.StNormal;
             }
         }
 
