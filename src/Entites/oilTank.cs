@@ -32,13 +32,13 @@ namespace Celeste.Mod.ParralaxOvercharge.Entites {
 		private static bool justBroken = false;
 
 		public OilTank(EntityData data, Vector2 offset, EntityID id)
-			: base(data.Position + offset, (float)data.Width, (float)data.Height, false) {
+			: base(data.Position + offset, data.Width, data.Height, false) {
 			// A quarter of width plus height, which is half the count of 8 px tiles around the
 			// edge.
 			this.perimeter = (int) (base.Width + base.Height) / 4;
 			boosterSpeed = data.Float("boosterSpeed", 0.4f);
 			boosterLifeTime = data.Float("boosterLifeTime", 4f);
-			this.OnDashCollide = new DashCollision(this.OnDashed);
+			this.OnDashCollide = OnDashed;
 			this.SurfaceSoundIndex = 42;
 		}
 
@@ -104,7 +104,7 @@ namespace Celeste.Mod.ParralaxOvercharge.Entites {
 			if (reverseBounce) {
 				player.dashAttackTimer = 0;
 				player.dashCooldownTimer = 0;
-				player.StateMachine.State = 0;
+				player.StateMachine.State = Player.StNormal;
 				if (direction.X != 0)
 					player.Speed.X = -direction.X * Math.Abs(enterMomentum.X) * 1.1f;
 				if (direction.Y != 0)
@@ -122,11 +122,9 @@ namespace Celeste.Mod.ParralaxOvercharge.Entites {
 			// One liquid particle per 2x2 px cell over the lower half of the tank.
 			for (int i = 0; i < base.Width / 2f; i++) {
 				for (int j = 0; j < base.Height / 4f; j++) {
-					MTexture image;
 					Vector2 spawnPos = new Vector2(base.BottomLeft.X + i * 2, base.BottomLeft.Y - j * 2);
-					image = GFX.Game["particles/OilTank/liquid" + Calc.Choose(Random.Shared, "1", "2", "3", "4", "5", "6")];
 					smashParticle = new ParticleType() {
-						Source = image,
+						Source = GFX.Game["particles/OilTank/liquid" + Calc.Choose(Random.Shared, "1", "2", "3", "4", "5", "6")],
 						Color = Color.White,
 						LifeMin = 0.75f,
 						LifeMax = 2,
@@ -144,9 +142,8 @@ namespace Celeste.Mod.ParralaxOvercharge.Entites {
 		}
 
 		private void EmitSideParticles(float direction, string randint, int counter, int side) {
-			MTexture image;
 			Vector2 spawnPos = new Vector2(base.BottomLeft.X, base.BottomLeft.Y - counter * 8);
-			image = GFX.Game["particles/OilTank/smashedUP" + randint];
+			MTexture image = GFX.Game["particles/OilTank/smashedUP" + randint];
 			switch (side) {
 				case 1:
 					spawnPos = new Vector2(base.BottomLeft.X, base.BottomLeft.Y - counter * 8);
@@ -189,7 +186,6 @@ namespace Celeste.Mod.ParralaxOvercharge.Entites {
 			// Four diagonals at PI/4 steps of PI/2, matched in order to the BottomRight,
 			// BottomLeft, TopLeft and TopRight corners.
 			for (float i = MathF.PI/4; i < 2 * MathF.PI; i += MathF.PI/2) {
-				MTexture image;
 				Vector2 spawnPos;
 				switch (counter) {
 					case 0:
@@ -205,9 +201,8 @@ namespace Celeste.Mod.ParralaxOvercharge.Entites {
 						spawnPos = base.TopRight;
 						break;
 				}
-				image = GFX.Game["particles/OilTank/smashedRIGHT" + Calc.Choose(Random.Shared, "1", "2", "3", "4", "5")];
 				smashParticle = new ParticleType() {
-					Source = image,
+					Source = GFX.Game["particles/OilTank/smashedRIGHT" + Calc.Choose(Random.Shared, "1", "2", "3", "4", "5")],
 					Color = Color.White,
 					LifeMin = 0.18f,
 					LifeMax = 0.24f,
