@@ -255,7 +255,6 @@ public class DecheeseMonster : Entity
     /// </summary>
     private void GenerateLightining(Vector2 playerPos, int nodeAmount)
     {
-        lightningNodes = [];
         lightningNodes = new Vector2[nodeAmount];
         int top = SceneAs<Level>().Bounds.Top;
         int diff = Math.Abs((int)(top - playerPos.Y) / nodeAmount);
@@ -292,14 +291,14 @@ public class DecheeseMonster : Entity
             if (Scene.Tracker.GetEntity<Player>()?.Center is not { } v) return;
             // 16 ticks around the player; the charge fills them in order, with the last one partly
             // filled.
-            float num = vs.timer / vs.MaxTime * ChargedPoints;
+            float charge = vs.timer / vs.MaxTime * ChargedPoints;
             for (int i = 0; i < ChargedPoints; i++)
             {
-                float num5 = Math.Min(num, 1f);
+                float fill = Math.Min(charge, 1f);
                 // 0.3926991 is pi/8, one sixteenth of a circle, starting from straight up.
                 float a = 0.3926991f * i - MathF.PI / 2f;
-                Draw.Line(v + PlayerOffset + Calc.AngleToVector(a, 10 + num5 * 1), v + PlayerOffset + Calc.AngleToVector(a, 10 + num5 * 4), Color.White * (0.3f + num5 * 0.3f));
-                num -= num5;
+                Draw.Line(v + PlayerOffset + Calc.AngleToVector(a, 10 + fill * 1), v + PlayerOffset + Calc.AngleToVector(a, 10 + fill * 4), Color.White * (0.3f + fill * 0.3f));
+                charge -= fill;
             }
         }
     }
