@@ -3,7 +3,7 @@ namespace Celeste.Mod.ParralaxOvercharge;
 public class ParralaxOverchargeModuleSettings : EverestModuleSettings
 {
     /// <summary>
-    /// Not read anywhere else in this code.
+    /// Read by VoltageScale, which draws the meter only while this is on.
     /// </summary>
     [SettingName("ShowTensionMeter")] public bool showMeter { get; set; } = false;
 }
