@@ -44,7 +44,6 @@ public class DecheeseMonsterTests : Play
     {
         foreach (bool marked in new[] { true, false })
         {
-            Host?.Dispose();
             Start(Floor + Monster + (marked ? Marked : ""));
             Host.Run("59 flag=charge");
             Assert.Equal(PlayerSpriteMode.Madeline, Player.Sprite.Mode);
@@ -68,7 +67,6 @@ public class DecheeseMonsterTests : Play
         Host.Run("3");
         Assert.Null(Meter);
 
-        Host.Dispose();
         Start(Floor + Monster + Marked);
         Host.Run("62 flag=charge");
         Host.Level.Remove(Find<DecheeseMonster>());

@@ -29,7 +29,6 @@ public class HyperlineTests : Play
     {
         foreach (string hyperline in new[] { null, "0.3.5" })
         {
-            Host?.Dispose();
             Start(Map, hyperline);
             Assert.False(ParralaxOverchargeModule.HyperlineLoaded);
             Host.Run("62 flag=charge");

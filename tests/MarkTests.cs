@@ -28,7 +28,6 @@ public class MarkTests : Play
     {
         foreach (bool marked in new[] { true, false })
         {
-            Host?.Dispose();
             StartBoth(marked, "player 40 160\nVivHelper/RefillWall 30 140 width=20 height=20");
             Player.Dashes = 0;
             Host.Run("2");
@@ -42,7 +41,6 @@ public class MarkTests : Play
     {
         foreach (bool marked in new[] { true, false })
         {
-            Host?.Dispose();
             StartBoth(marked, "player 40 160\nFrostHelper/CustomLightning 100 20 width=40 height=40");
             Assert.Equal(marked ? 0 : 4, Draw.Calls.Count);
         }
@@ -53,7 +51,6 @@ public class MarkTests : Play
     {
         foreach (bool marked in new[] { true, false })
         {
-            Host?.Dispose();
             StartBoth(marked, "player 40 160\nOutbackHelper/MovingTouchSwitch 40 150");
             Host.Step();
             Assert.Equal(marked ? 6 : 16, Host.Level.Particles.Emitted.Count);

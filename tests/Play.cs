@@ -9,7 +9,10 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>Each test starts the mods through the example's host, on a map of its own, and unloads them after.</summary>
+/// <summary>
+/// Each test starts the mods through the example's host, on a map of its own, and unloads them
+/// after, or before it starts them again.
+/// </summary>
 public abstract class Play : IDisposable
 {
     protected const string Floor = "solid 0 160 width=320 height=20\n";
@@ -19,6 +22,7 @@ public abstract class Play : IDisposable
 
     protected void Start(string map, string hyperline = "0.3.6")
     {
+        Host?.Dispose();
         Host = new Host(null, hyperline);
         Host.LoadMap(map);
         Host.Step();

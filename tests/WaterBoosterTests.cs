@@ -68,7 +68,6 @@ public class WaterBoosterTests : Play
         Assert.Null(Player);
         Assert.Equal("pop", booster.sprite.CurrentAnimationID);
 
-        Host.Dispose();
         Start(Floor + "player 60 160");
         SaveData.Instance.Assists.Invincible = true;
         AddBooster(Player.Center);
@@ -84,7 +83,6 @@ public class WaterBoosterTests : Play
         Host.Run("1 jump");
         Assert.Equal(new Vector2(260, -105), Player.Speed);
 
-        Host.Dispose();
         Start(Floor + "player 60 160");
         BoosterDash("3 aim=1,1");
         Assert.True(Player.Ducking);
@@ -103,7 +101,6 @@ public class WaterBoosterTests : Play
         Assert.Equal(-170f, Player.Speed.X);
         Assert.Equal(-MathF.Sqrt(240f * 240f - 28900f), Player.Speed.Y, 2);
 
-        Host.Dispose();
         Start(Floor + "player 60 100\nsolid 64 0 width=8 height=160\nsolid 40 80 width=24 height=8");
         BoosterDash("3 aim=0,-1");
         Host.Run("1 jump");
@@ -118,7 +115,6 @@ public class WaterBoosterTests : Play
         BoosterDash("8 aim=1,0");
         Assert.True(Player.Position.X > 80 && Player.Position.Y == 98);
 
-        Host.Dispose();
         Start(map);
         IL.Celeste.Player.OnCollideH -= WaterBooster.BoosterDashCornerCorrection;
         BoosterDash("8 aim=1,0");
